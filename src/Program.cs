@@ -76,7 +76,7 @@ namespace ConsoleApplication
                         }
 
                         client.Connect();
-                        client.UploadFiles(sFilePath, "/", FtpExists.Overwrite, true,
+                        client.UploadFiles(sFilePath, "/", FtpRemoteExists.Overwrite, true,
                                            FtpVerify.None, FtpError.None);
                         client.Dispose();
                     }
