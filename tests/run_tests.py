@@ -1,5 +1,5 @@
 # Builds the uploader, starts pyftpdlib servers on 127.0.0.1 and runs the program against them.
-import os, shutil, socket, subprocess as sp, sys, tempfile, time
+import atexit, os, shutil, socket, subprocess as sp, sys, tempfile, time
 
 def serve(kind, root, certs, port):
     from pyftpdlib import authorizers, handlers, servers
@@ -31,11 +31,19 @@ def start(*command):
             return socket.create_connection(("127.0.0.1", port)).close() or port
         except OSError:
             time.sleep(0.1)
+    raise RuntimeError("no server on port %s: %s" % (port, command))
 
 if len(sys.argv) > 1:
     sys.exit(serve(*sys.argv[1:]))
 
 work, servers, results = tempfile.mkdtemp(), [], []
+
+@atexit.register
+def stop():
+    for server in servers:
+        server.kill()
+    shutil.rmtree(work)
+
 sp.run(["dotnet", "build", "-v", "q", os.path.dirname(os.path.abspath(__file__)) + "/../src", "-o", work], check=True)
 files = [work + "/a.txt", work + "/b.bin"]
 open(files[0], "wb").write(b"first\n")
@@ -71,17 +79,12 @@ def case(name, kind, args, code, lands, env={"SSL_CERT_FILE": certs + "/ca.pem"}
         os.remove(root + "/" + n)
 
 passive, ftps = ["pass", "0", "0", ""], ["pass", "0", "1", certs + "/cli.p12"]
-try:
-    case("passive upload", "plain", passive + files, 1, files)
-    case("active upload", "active", ["pass", "1", "0", ""] + files, 1, files)
-    case("passive refused by server", "active", passive + files, -1, [])
-    case("explicit FTPS upload", "tls", ftps + files, 1, files)
-    case("untrusted FTPS server", "tls", ftps + files, -1, [], {})
-    case("wrong password", "plain", ["wrong"] + passive[1:] + files, -1, [])
-    case("fewer than eight arguments", "plain", passive[:3] + files[:1], 0, [])
-finally:
-    for server in servers:
-        server.kill()
-    shutil.rmtree(work)
+case("passive upload", "plain", passive + files, 1, files)
+case("active upload", "active", ["pass", "1", "0", ""] + files, 1, files)
+case("passive refused by server", "active", passive + files, -1, [])
+case("explicit FTPS upload", "tls", ftps + files, 1, files)
+case("untrusted FTPS server", "tls", ftps + files, -1, [], {})
+case("wrong password", "plain", ["wrong"] + passive[1:] + files, -1, [])
+case("fewer than eight arguments", "plain", passive[:3] + files[:1], 0, [])
 print("%d passed, %d failed" % (results.count(True), results.count(False)))
 sys.exit(not all(results))
