@@ -68,9 +68,7 @@ namespace ConsoleApplication
                             client.EncryptionMode = FtpEncryptionMode.Explicit;
                             client.DataConnectionEncryption = true;
                             client.EnableThreadSafeDataConnections = false;
-                            client.SslProtocols = SslProtocols.Tls11 |
-                                                  SslProtocols.Tls12 |
-                                                  SslProtocols.Default;
+                            client.SslProtocols = SslProtocols.Tls12;
                             client.ClientCertificates.Add(cert);
                             client.ValidateCertificate += OnValidateCertificate;
                         }
