@@ -75,7 +75,7 @@ namespace ConsoleApplication
 
                         client.Connect();
                         client.UploadFiles(sFilePath, "/", FtpRemoteExists.Overwrite, true,
-                                           FtpVerify.None, FtpError.None);
+                                           FtpVerify.None, FtpError.Throw);
                         client.Dispose();
                     }
                 }
