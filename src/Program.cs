@@ -79,6 +79,8 @@ namespace ConsoleApplication
                         client.Dispose();
                     }
                 }
+                else
+                    throw new ArgumentException("Invalid FTP settings");
             }
             catch (Exception e)
             {
